@@ -1,0 +1,70 @@
+using Discord.Commands;
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using Discord.WebSocket;
+using Newtonsoft.Json;
+using System.Linq;
+using Discord;
+using Newtonsoft.Json.Linq;
+
+namespace QuanoVik.Modules
+{
+    /// <summary>
+    /// Staff command that sends a copy of the bot's activity log; access comes from the
+    /// "Permissions" list in Settings.json or one fixed user id.
+    /// </summary>
+    public class GetLogCommand : ModuleBase<SocketCommandContext>
+    {
+        [Command("Log")]
+        public async Task GetLogTask()
+        {
+            var user2 = Context.User as SocketGuildUser;
+            string jsonSettings = VariableStorage.loc + "/Database/Settings.json";
+
+            JObject settings = JObject.Parse(File.ReadAllText(jsonSettings));
+
+            bool hasPermission = false;
+
+            using (StreamReader file = File.OpenText(jsonSettings))
+            using (JsonTextReader reader = new JsonTextReader(file))
+            {
+                JObject permissions = (JObject)JToken.ReadFrom(reader);
+                JProperty permProp = new JProperty(permissions.Property("Permissions"));
+                var SettPerm = permProp.Values();
+                // Ids are compared as strings, so the settings file must store each permitted id
+                // as text exactly as Id.ToString() prints it.
+                if (SettPerm.ToArray().Contains(user2.Id.ToString()))
+                {
+                    hasPermission = true;
+                }
+            }
+            if (hasPermission || user2.Id == 183654952567177217)
+            {
+                await Context.User.GetOrCreateDMChannelAsync();
+
+                // The live log is copied first and the copy is sent, so later appends to the live
+                // log do not touch the file being uploaded; File.Copy throws if a previous copy
+                // was left behind.
+                File.Copy(VariableStorage.logLoc, VariableStorage.loc + "/Database/SendingLog.txt");
+
+
+                await Context.Channel.SendFileAsync(VariableStorage.loc + "/Database/SendingLog.txt", "Log " + VariableStorage.LastDate);
+
+                File.Delete(VariableStorage.loc + "/Database/SendingLog.txt");
+
+            }
+            // The fixed id passes the check above but still gets this refusal when absent from the
+            // list.
+            if (!hasPermission)
+            {
+                Console.WriteLine(Context.User.Username + " tried to use command - New");
+
+                File.AppendAllText(VariableStorage.logLoc, Context.User.Username + " tried to use command - Log" + Environment.NewLine);
+
+                await ReplyAsync(Context.User.Mention + " doesn't have permission to use this command");
+            }
+
+        }
+    }
+}
