@@ -106,7 +106,7 @@ namespace QuanoVik
             // Attached before modules load, so commands sent during loading can fail with an
             // unknown-command error.
             _client.MessageReceived += HandleCommandAsync;
-            await _commands.AddModulesAsync(Assembly.GetEntryAssembly());
+            await _commands.AddModulesAsync(Assembly.GetEntryAssembly(), _services);
         }
 
         private async Task HandleCommandAsync(SocketMessage arg)

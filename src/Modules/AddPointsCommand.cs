@@ -182,37 +182,37 @@ namespace QuanoVik.Modules
                         {
                             if (newrank == "Amber")
                             {
-                                await user.SendMessageAsync("", false, rankup);
+                                await user.SendMessageAsync("", false, rankup.Build());
                                 Console.WriteLine(user.Username + " reached Amber rank!");
                             }
                             if (newrank == "Jade")
                             {
-                                await user.SendMessageAsync("", false, rankupjade);
+                                await user.SendMessageAsync("", false, rankupjade.Build());
                                 Console.WriteLine(user.Username + " reached Jade rank!");
                             }
                             if (newrank == "Amethyst")
                             {
-                                await user.SendMessageAsync("", false, rankupamethyst);
+                                await user.SendMessageAsync("", false, rankupamethyst.Build());
                                 Console.WriteLine(user.Username + " reached Amethyst rank!");
                             }
                             if (newrank == "Topaz")
                             {
-                                await user.SendMessageAsync("", false, rankuptopaz);
+                                await user.SendMessageAsync("", false, rankuptopaz.Build());
                                 Console.WriteLine(user.Username + " reached Topaz rank!");
                             }
                             if (newrank == "Sapphire")
                             {
-                                await user.SendMessageAsync("", false, rankupsapphire);
+                                await user.SendMessageAsync("", false, rankupsapphire.Build());
                                 Console.WriteLine(user.Username + " reached Sapphire rank!");
                             }
                             if (newrank == "Ruby")
                             {
-                                await user.SendMessageAsync("", false, rankupruby);
+                                await user.SendMessageAsync("", false, rankupruby.Build());
                                 Console.WriteLine(user.Username + " reached Ruby rank!");
                             }
                             if (newrank == "Onyx")
                             {
-                                await user.SendMessageAsync("", false, rankuponyx);
+                                await user.SendMessageAsync("", false, rankuponyx.Build());
                                 Console.WriteLine(user.Username + " reached Onyx rank!");
                             }
                         }

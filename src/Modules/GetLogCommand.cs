@@ -41,7 +41,7 @@ namespace QuanoVik.Modules
             }
             if (hasPermission || user2.Id == 183654952567177217)
             {
-                await Context.User.GetOrCreateDMChannelAsync();
+                await Context.User.CreateDMChannelAsync();
 
                 // The live log is copied first and the copy is sent, so later appends to the live
                 // log do not touch the file being uploaded; File.Copy throws if a previous copy

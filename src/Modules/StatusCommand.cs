@@ -35,13 +35,13 @@ namespace QuanoVik.Modules
                 // a month file named by VariableStorage.datetxt.
                 foreach (var dirdir in di.GetDirectories())
                 {
-                    string id = "<@" + dirdir + ">";
+                    string id = "<@" + dirdir.Name + ">";
 
                     await ReplyAsync(id);
-                    string mfile = VariableStorage.PlayerDirectory + dirdir + "/" + VariableStorage.datetxt;
+                    string mfile = VariableStorage.PlayerDirectory + dirdir.Name + "/" + VariableStorage.datetxt;
 
 
-                    string tfile = VariableStorage.PlayerDirectory + dirdir + @"//TotalPoints.txt";
+                    string tfile = VariableStorage.PlayerDirectory + dirdir.Name + @"//TotalPoints.txt";
                     try
                     {
                         string text = File.ReadAllText(tfile);

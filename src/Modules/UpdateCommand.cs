@@ -50,8 +50,8 @@ namespace QuanoVik.Modules
 
                 // Up to 51 recent messages are fetched and deleted before the new cards are
                 // posted, so the channel shows only the fresh board.
-                var messages = await (Context.Client.GetChannel(345368216513806341) as ISocketMessageChannel).GetMessagesAsync(51).Flatten(); 
-                await (Context.Client.GetChannel(345368216513806341) as ISocketMessageChannel).DeleteMessagesAsync(messages);
+                var messages = await (Context.Client.GetChannel(345368216513806341) as ISocketMessageChannel).GetMessagesAsync(51).FlattenAsync(); 
+                await (Context.Client.GetChannel(345368216513806341) as ITextChannel).DeleteMessagesAsync(messages);
 
                 foreach (FileInfo file in di.GetFiles())
                 {
@@ -59,9 +59,9 @@ namespace QuanoVik.Modules
                     // Every file in the Players folder is treated as a player JSON with a
                     // TotalPoints property. Its name, minus the extension, is used as the player
                     // id.
-                    string jsonString = File.ReadAllText(path + file);
+                    string jsonString = File.ReadAllText(path + file.Name);
                     JObject logFileObject = JObject.Parse(jsonString);
-                    using (StreamReader sr = File.OpenText(path + file))
+                    using (StreamReader sr = File.OpenText(path + file.Name))
                     {
                         using (JsonTextReader reader = new JsonTextReader(sr))
                         {
@@ -137,7 +137,7 @@ namespace QuanoVik.Modules
                 {
                     // The file content is the player id, which names both the player's JSON file
                     // and the guild member.
-                    var rankfile = File.ReadAllText(VariableStorage.temporaryloc + file).ToString();
+                    var rankfile = File.ReadAllText(VariableStorage.temporaryloc + file.Name).ToString();
                     string playerdestination = VariableStorage.PlayerDirectory + rankfile + ".json";
                     int TotalPoints = 0;
                     int MonthPoints = 0;
@@ -224,7 +224,7 @@ namespace QuanoVik.Modules
                 var validelist = new bool[] { onyxbool, rubybool, sapphirebool, topazbool, amethystbool, jadebool, amberbool, turkeybool };
                 var ranklist = validelist.ToList();
 
-                var embedarray = new Embed[] { onyx, ruby, sapphire, topaz, amethyst, jade, amber, turkey };
+                var embedarray = new Embed[] { onyx.Build(), ruby.Build(), sapphire.Build(), topaz.Build(), amethyst.Build(), jade.Build(), amber.Build(), turkey.Build() };
                 var embedlist = embedarray.ToList();
 
                 // Only tiers with at least one player are posted, so empty tiers produce no card.
