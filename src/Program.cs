@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Discord;
 using Discord.Commands;
+using Discord.Net.Rest;
 using Discord.WebSocket;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
@@ -28,7 +29,10 @@ namespace QuanoVik
 
         public async Task RunBotAsync()
         {
-            _client = new DiscordSocketClient();
+            var config = new DiscordSocketConfig { GatewayIntents = GatewayIntents.AllUnprivileged | GatewayIntents.MessageContent | GatewayIntents.GuildMembers, AlwaysDownloadUsers = true };
+            string api = Environment.GetEnvironmentVariable("DISCORD_API");
+            if (api != null) config.RestClientProvider = url => DefaultRestClientProvider.Instance(api);
+            _client = new DiscordSocketClient(config);
             _commands = new CommandService();
             // The client and command service are registered as singletons so command modules
             // receive these same instances.
