@@ -73,6 +73,8 @@ namespace QuanoVik.Modules
                             dynamic jsonObj = JsonConvert.DeserializeObject(File.ReadAllText(filelocation));
                             jsonObj["TotalPoints"] = newPoints.ToString();
                             jsonObj["MonthPoints"] = resetpoints.ToString();
+                            jsonObj["LastDate"] = var;
+                            jsonObj["CurrentMonth"] = VariableStorage.fordate;
                             string output = JsonConvert.SerializeObject(jsonObj, Newtonsoft.Json.Formatting.Indented);
                             File.WriteAllText(filelocation, output);
                         }
@@ -91,6 +93,7 @@ namespace QuanoVik.Modules
                             dynamic jsonObj = JsonConvert.DeserializeObject(File.ReadAllText(filelocation));
                             jsonObj["TotalPoints"] = newPoints;
                             jsonObj["MonthPoints"] = newmonthpoints;
+                            jsonObj["LastDate"] = var;
                             string output = JsonConvert.SerializeObject(jsonObj, Newtonsoft.Json.Formatting.Indented);
                             File.WriteAllText(filelocation, output);
                             
@@ -174,11 +177,10 @@ namespace QuanoVik.Modules
                         string currentrank = VariableStorage.Ranks[prank];
                         string newrank = VariableStorage.Ranks[afterrank];
 
-                        // The file at ruswitchloc must hold text that Convert.ToBoolean can parse
-                        // ("True" or "False"). Messages go out only when it is true and the rank
-                        // has changed. A drop to a lower rank also counts as a change and sends
+                        // SwitchRU in Settings.json, as !switch ru sets it. Messages go out only
+                        // when it is true and the rank has changed. A drop to a lower rank also counts as a change and sends
                         // that rank's congratulation.
-                        if ((Convert.ToBoolean(File.ReadAllText(VariableStorage.ruswitchloc)) == true) && (currentrank != newrank))
+                        if (((bool)obj["SwitchRU"] == true) && (currentrank != newrank))
                         {
                             if (newrank == "Amber")
                             {
@@ -226,9 +228,7 @@ namespace QuanoVik.Modules
                     await ReplyAsync("Error");
                 }
             }
-            // The hard-coded ID can still reach this branch: hasPermission stays false for it, so
-            // that ID also gets the refusal after a successful add.
-            if (hasPermission == false)
+            else
             {
                 Console.WriteLine(Context.User.Username + " tried to use command - Add");
                 await ReplyAsync(Context.User.Mention + " doesn't have permission to use this command");

@@ -71,9 +71,7 @@ namespace QuanoVik.Modules
                     await ReplyAsync("Player " + user.Mention + " created");
                 }
             }
-            // The hard-coded ID is not in hasPermission, so it can get this refusal even after a
-            // record was created.
-            if (hasPermission == false)
+            else
             {
                 Console.WriteLine(Context.User.Username + " tried to use command - New");
                 await ReplyAsync(Context.User.Mention + " doesn't have permission to use this command");

@@ -54,11 +54,9 @@ namespace QuanoVik.Modules
                 File.Delete(VariableStorage.loc + "/Database/SendingLog.txt");
 
             }
-            // The fixed id passes the check above but still gets this refusal when absent from the
-            // list.
-            if (!hasPermission)
+            else
             {
-                Console.WriteLine(Context.User.Username + " tried to use command - New");
+                Console.WriteLine(Context.User.Username + " tried to use command - Log");
 
                 File.AppendAllText(VariableStorage.logLoc, Context.User.Username + " tried to use command - Log" + Environment.NewLine);
 

@@ -123,9 +123,9 @@ namespace QuanoVik.Modules
 
 
 
-                    // The switch file must hold text Convert.ToBoolean accepts, such as "True" or
-                    // "False"; the message goes out only when the rank name actually changes.
-                    if (Convert.ToBoolean(File.ReadAllText(VariableStorage.rdswitchloc)) && oldrank != newrank)
+                    // SwitchRD in Settings.json, as !switch rd sets it; the message goes out only
+                    // when the rank name actually changes.
+                    if ((bool)settings["SwitchRD"] && oldrank != newrank)
                     {
                         await user.SendMessageAsync("", false, eUS.Build());
                         Console.WriteLine(user + " lost " + oldrank + " rank " +"\ncurrent rank: " + newrank );
@@ -136,7 +136,7 @@ namespace QuanoVik.Modules
 
             }
 
-            if (!hasPermission)
+            else
             {
                 Console.WriteLine(Context.User.Username + " tried to use command - Reduce");
 

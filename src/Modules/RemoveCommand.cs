@@ -51,7 +51,7 @@ namespace QuanoVik.Modules
                 }
             }
 
-            if (!hasPermission)
+            else
             {
                 Console.WriteLine(Context.User.Username + " tried to use command - Remove");
                 await ReplyAsync(Context.User.Mention + " doesn't have permission to use this command");

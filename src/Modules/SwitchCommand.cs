@@ -57,9 +57,7 @@ namespace QuanoVik.Modules
                 if (switchname == "rd")
                 {
                     dynamic json = JsonConvert.DeserializeObject(File.ReadAllText(VariableStorage.settings));
-                    // This value is stored under a nested "Switch" object rather than at the top
-                    // level, so that object must already exist in the settings file.
-                    json["Switch"]["SwitchRD"] = switchpos;
+                    json["SwitchRD"] = switchpos;
                     string output = JsonConvert.SerializeObject(json, Formatting.Indented);
                     File.WriteAllText(VariableStorage.settings, output);
 
@@ -81,7 +79,7 @@ namespace QuanoVik.Modules
                 }
             }
 
-            if (!hasPermission)
+            else
             {
                 Console.WriteLine(Context.User.Username + " tried to use command - Switch " + switchname);
                 await ReplyAsync(Context.User.Mention + " doesn't have permission to use this command");

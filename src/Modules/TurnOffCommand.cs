@@ -46,9 +46,9 @@ namespace QuanoVik.Modules
                 // runs.
                 Environment.Exit(0);
             }
-            if (!hasPermission)
+            else
             {
-                Console.WriteLine(Context.User.Username + " tried to use command - New");
+                Console.WriteLine(Context.User.Username + " tried to use command - Off");
                 // Each refused attempt adds one line to the log file.
                 File.AppendAllText(VariableStorage.logLoc, Context.User.Username + " tried to use command - Off" + Environment.NewLine);
                 await ReplyAsync(Context.User.Mention + " doesn't have permission to use this command");

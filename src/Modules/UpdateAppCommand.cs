@@ -45,9 +45,9 @@ namespace QuanoVik.Modules
                 Process.Start(VariableStorage.updaterloc);
 
             }
-            if (!hasPermission)
+            else
             {
-                Console.WriteLine(Context.User.Username + " tried to use command - New");
+                Console.WriteLine(Context.User.Username + " tried to use command - Updater");
                 // Each refused attempt adds one line to the log file.
                 File.AppendAllText(VariableStorage.logLoc, Context.User.Username + " tried to use command - Updater" + Environment.NewLine);
                 await ReplyAsync(Context.User.Mention + " doesn't have permission to use this command");

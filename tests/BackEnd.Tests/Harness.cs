@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace BackEnd.Tests;
@@ -85,6 +86,16 @@ public sealed class Harness : IDisposable
     public string[] StubLines => stubOutput.Lines;
 
     public string Log => File.ReadAllText(Path.Combine(Database, "Log.txt"));
+
+    /// <summary>Date stamps as the bot writes them: no zero padding.</summary>
+    public static readonly string Month = $"{DateTime.Now.Year}-{DateTime.Now.Month}", Today = $"{Month}-{DateTime.Now.Day}";
+
+    /// <summary>Writes a member's record as !new writes it.</summary>
+    public void Record(string id, int total, int month = 0, string currentMonth = null, string lastDate = "2020-1-1") =>
+        File.WriteAllText(Path.Combine(Players, id + ".json"),
+            $"{{\"TotalPoints\": {total}, \"MonthPoints\": {month}, \"LastDate\": \"{lastDate}\", \"CurrentMonth\": \"{currentMonth ?? Month}\"}}");
+
+    public JsonNode Read(string id) => JsonNode.Parse(File.ReadAllText(Path.Combine(Players, id + ".json")));
 
     public void Dispose()
     {
