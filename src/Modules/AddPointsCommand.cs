@@ -178,8 +178,8 @@ namespace QuanoVik.Modules
                         string newrank = VariableStorage.Ranks[afterrank];
 
                         // SwitchRU in Settings.json, as !switch ru sets it. Messages go out only
-                        // when it is true and the rank has changed. A drop to a lower rank also counts as a change and sends
-                        // that rank's congratulation.
+                        // when it is true and the rank has changed. A drop to a lower rank also
+                        // counts as a change and sends that rank's congratulation.
                         if (((bool)obj["SwitchRU"] == true) && (currentrank != newrank))
                         {
                             if (newrank == "Amber")
