@@ -14,7 +14,7 @@ public sealed class Harness : IDisposable
 {
     public const string Bot = "200000000000000000", Staff = "200000000000000001", Tester = "200000000000000002",
         Alice = "200000000000000003", Bob = "200000000000000004", Owner = "183654952567177217",
-        General = "300000000000000001", Leaderboard = "345368216513806341";
+        General = "300000000000000001";
 
     static readonly string Root = FindRoot(AppContext.BaseDirectory);
     static readonly string Configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
@@ -28,9 +28,10 @@ public sealed class Harness : IDisposable
 
     public Harness(params string[] permissions)
     {
-        foreach (var file in Directory.GetFiles(Path.Combine(Root, "src/bin", Configuration, "net10.0"), "*", SearchOption.AllDirectories))
+        var build = Path.Combine(Root, "src/bin", Configuration, "net10.0");
+        foreach (var file in Directory.GetFiles(build, "*", SearchOption.AllDirectories))
         {
-            var target = Path.Combine(Dir, Path.GetRelativePath(Path.Combine(Root, "src/bin", Configuration, "net10.0"), file));
+            var target = Path.Combine(Dir, Path.GetRelativePath(build, file));
             Directory.CreateDirectory(Path.GetDirectoryName(target));
             File.Copy(file, target);
         }
