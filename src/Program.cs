@@ -66,7 +66,7 @@ namespace QuanoVik
         /// </summary>
         private async Task Messagereceived(SocketMessage arg)
         {
-            var message = arg as IUserMessage;
+            var message = arg as IMessage;
             Emoji emojinormal = new Emoji("🤔");
             Emoji emojiswear = new Emoji("👿");
 
@@ -80,7 +80,6 @@ namespace QuanoVik
 
                 if (arg.Content.ToString().ToLower().Contains("fuck"))
                 {
-                    // message is null for system messages, since only IUserMessage casts succeed.
                     await message.AddReactionAsync(emojiswear);
                 }
                 else

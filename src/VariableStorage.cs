@@ -8,9 +8,8 @@ namespace QuanoVik
     {
         public static string PadNumbers(string input)
         {
-            // Pads each single digit to ten characters, so "a12" becomes "a0000000001" followed by
-            // "0000000002".
-            return Regex.Replace(input, "[0-9]", match => match.Value.PadLeft(10, '0'));
+            // Pads each run of digits to ten characters, so "a12" becomes "a0000000012".
+            return Regex.Replace(input, "[0-9]+", match => match.Value.PadLeft(10, '0'));
         }
 
         /// <summary>

@@ -150,11 +150,10 @@ namespace QuanoVik.Modules
                         // Amber.
                         int[][] rankreqs = { VariableStorage.TurkeyReq, VariableStorage.AmberReq, VariableStorage.JadeReq, VariableStorage.AmethystReq, VariableStorage.TopazReq, VariableStorage.SapphireReq, VariableStorage.RubyReq, VariableStorage.OnyxReq };
 
-                        // 999 stays in place when a total appears in none of the arrays, for
-                        // example a negative total or one above every listed value. Indexing Ranks
-                        // with it then throws.
-                        int prank = 999;
-                        int afterrank = 999;
+                        // A total in none of the arrays counts as the lowest rank when negative
+                        // and as the highest otherwise.
+                        int prank = oldPoints < 0 ? 0 : 7;
+                        int afterrank = newPoints < 0 ? 0 : 7;
 
                         // The loop is bounded at 7 because there are eight rank arrays. Adding a
                         // rank means changing this bound and the one below.
@@ -178,9 +177,8 @@ namespace QuanoVik.Modules
                         string newrank = VariableStorage.Ranks[afterrank];
 
                         // SwitchRU in Settings.json, as !switch ru sets it. Messages go out only
-                        // when it is true and the rank has changed. A drop to a lower rank also
-                        // counts as a change and sends that rank's congratulation.
-                        if (((bool)obj["SwitchRU"] == true) && (currentrank != newrank))
+                        // when it is true and the member has moved up to a higher rank.
+                        if (((bool)obj["SwitchRU"] == true) && (afterrank > prank))
                         {
                             if (newrank == "Amber")
                             {

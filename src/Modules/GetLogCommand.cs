@@ -41,15 +41,15 @@ namespace QuanoVik.Modules
             }
             if (hasPermission || user2.Id == 183654952567177217)
             {
-                await Context.User.CreateDMChannelAsync();
+                var dmChannel = await Context.User.CreateDMChannelAsync();
 
                 // The live log is copied first and the copy is sent, so later appends to the live
-                // log do not touch the file being uploaded; File.Copy throws if a previous copy
-                // was left behind.
-                File.Copy(VariableStorage.logLoc, VariableStorage.loc + "/Database/SendingLog.txt");
+                // log do not touch the file being uploaded; a copy left behind by a failed upload
+                // is overwritten.
+                File.Copy(VariableStorage.logLoc, VariableStorage.loc + "/Database/SendingLog.txt", true);
 
 
-                await Context.Channel.SendFileAsync(VariableStorage.loc + "/Database/SendingLog.txt", "Log " + VariableStorage.LastDate);
+                await dmChannel.SendFileAsync(VariableStorage.loc + "/Database/SendingLog.txt", "Log " + VariableStorage.LastDate);
 
                 File.Delete(VariableStorage.loc + "/Database/SendingLog.txt");
 

@@ -86,10 +86,10 @@ namespace QuanoVik.Modules
                     rank[7] = VariableStorage.OnyxReq;
 
 
-                    // 999 marks "no matching rank"; if a total is in none of the lists the Ranks
-                    // lookup below throws after the new total has already been saved.
-                    int oldi = 999;
-                    int newi = 999;
+                    // A total in none of the lists counts as the lowest rank when negative and as
+                    // the highest otherwise.
+                    int oldi = oldp < 0 ? 0 : 7;
+                    int newi = newp < 0 ? 0 : 7;
 
                     for (int i = 0; i <= 7; i++)
                     {

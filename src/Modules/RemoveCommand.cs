@@ -37,11 +37,11 @@ namespace QuanoVik.Modules
             }
             if (hasPermission || user2.Id == 183654952567177217)
             {
-                // A mention such as "<@123>" is reduced to its digits by trimming those characters
-                // from both ends; a "<@!123>" form keeps the "!".
+                // A mention such as "<@123>" or "<@!123>" is reduced to its digits by trimming those
+                // characters from both ends.
                 if (id.Contains('<'))
                 {
-                    string name = id.Trim(new Char[] { '<', '@', '>' });
+                    string name = id.Trim(new Char[] { '<', '@', '!', '>' });
                     await RemoveUser(name);
 
                 }

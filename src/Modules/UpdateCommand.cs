@@ -51,7 +51,10 @@ namespace QuanoVik.Modules
                 // Up to 51 recent messages are fetched and deleted before the new cards are
                 // posted, so the channel shows only the fresh board.
                 var messages = await (Context.Client.GetChannel(345368216513806341) as ISocketMessageChannel).GetMessagesAsync(51).FlattenAsync(); 
-                await (Context.Client.GetChannel(345368216513806341) as ITextChannel).DeleteMessagesAsync(messages);
+                // Bulk delete takes only messages younger than two weeks; older ones go one at a time.
+                var old = messages.Where(m => m.CreatedAt < DateTimeOffset.UtcNow.AddDays(-14)).ToList();
+                await (Context.Client.GetChannel(345368216513806341) as ITextChannel).DeleteMessagesAsync(messages.Except(old));
+                foreach (var message in old) await message.DeleteAsync();
 
                 foreach (FileInfo file in di.GetFiles())
                 {
@@ -168,7 +171,13 @@ namespace QuanoVik.Modules
                     // The id text is parsed as a signed 64-bit number and then converted to ulong,
                     // so a negative value throws here.
                     var IDAsUlong = Convert.ToUInt64(Convert.ToInt64(rankfile));
-                    var guildUser = await ((Context.Guild.GetUser(IDAsUlong) as IGuildUser).Guild).GetUserAsync(IDAsUlong) as IGuildUser;
+                    var guildUser = await (Context.Guild as IGuild).GetUserAsync(IDAsUlong);
+                    // A player who has left the guild is not listed; the temp file still goes.
+                    if (guildUser == null)
+                    {
+                        file.Delete();
+                        continue;
+                    }
                     // The tier ranges are contiguous from 0 upward, so each non-negative total
                     // lands in exactly one card. A negative total matches no tier and the player
                     // is not listed.

@@ -21,7 +21,7 @@ foreach (var c in guild["channels"].AsArray())
 var sessions = new List<Session>();
 long counter = 0;
 
-string NewId() => ((ulong)(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 1420070400000) << 22 | (ulong)(Interlocked.Increment(ref counter) & 0x3FFFFF)).ToString();
+string NewId(int daysAgo = 0) => ((ulong)(DateTimeOffset.UtcNow.AddDays(-daysAgo).ToUnixTimeMilliseconds() - 1420070400000) << 22 | (ulong)(Interlocked.Increment(ref counter) & 0x3FFFFF)).ToString();
 JsonObject User(JsonNode m) => new() { ["id"] = (string)m["id"], ["username"] = (string)m["username"], ["bot"] = (string)m["id"] == botId };
 JsonObject Member(JsonNode m) => new() { ["user"] = User(m), ["roles"] = m["roles"]?.DeepClone() ?? new JsonArray() };
 JsonArray Array(IEnumerable<JsonNode> items) => new(items.ToArray());
@@ -43,12 +43,12 @@ string DmChannel(string memberId)
     }
 }
 
-JsonObject Post(string channelId, JsonNode author, string content, JsonNode embeds)
+JsonObject Post(string channelId, JsonNode author, string content, JsonNode embeds, int daysAgo = 0)
 {
     var message = new JsonObject
     {
-        ["id"] = NewId(), ["channel_id"] = channelId, ["author"] = User(author), ["content"] = content ?? "",
-        ["timestamp"] = DateTimeOffset.UtcNow.ToString("o"), ["embeds"] = embeds?.DeepClone() ?? new JsonArray(),
+        ["id"] = NewId(daysAgo), ["channel_id"] = channelId, ["author"] = User(author), ["content"] = content ?? "",
+        ["timestamp"] = DateTimeOffset.UtcNow.AddDays(-daysAgo).ToString("o"), ["embeds"] = embeds?.DeepClone() ?? new JsonArray(),
         ["attachments"] = new JsonArray(), ["mentions"] = new JsonArray(), ["type"] = 0,
     };
     lock (messages) messages[channelId].Add(message);
@@ -68,6 +68,9 @@ JsonObject GuildCreate(Session s) => new()
 };
 
 members[botId] = world["bot"].DeepClone();
+// A channel's "oldMessages" are the bot's, posted 30 days ago.
+foreach (var c in guild["channels"].AsArray())
+    foreach (var text in c["oldMessages"]?.AsArray() ?? new JsonArray()) Post((string)c["id"], members[botId], (string)text, null, 30);
 var builder = WebApplication.CreateBuilder(args);
 builder.Logging.ClearProviders();
 var app = builder.Build();

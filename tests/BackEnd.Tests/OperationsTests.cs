@@ -12,20 +12,26 @@ public class OperationsTests
         h.Record(Alice, 30, 15, lastDate: "2026-1-2");
         h.Record(Bob, 120, 40, "2020-1");
         h.Record(Owner, 35, 1);
+        h.Record(Staff, 5);
+        h.Record(Tester, 20);
+        h.Record("200000000000000009", 40);
         for (var run = 0; run < 2; run++)
         {
             h.Type(Staff, General, "!update");
-            if (run == 1) h.Expect("#leaderboard: deleted 2 messages at once");
+            h.Expect(run == 0 ? "#leaderboard: deleted message" : "#leaderboard: deleted 3 messages at once");
             h.Expect("embed: Amethyst | 100-249 points");
             h.Expect("bob: Total Points: 120 / This month points: 0 / Last time points added: 2020-1-1");
             h.Expect("embed: Amber | 25-49 points");
             h.Expect("owner: Total Points: 35 / This month points: 1");
             h.Expect("alice: Total Points: 30 / This month points: 15 / Last time points added: 2026-1-2");
+            h.Expect("embed: Turkey | 0-24 points");
+            h.Expect("tester: Total Points: 20");
+            h.Expect("staff: Total Points: 5");
         }
         h.Type(Staff, General, "!switch");
         h.Expect("#general: Switchru");
         Assert.Equal(2, h.StubLines.Count(l => l.Contains("embed: Amber")));
-        Assert.DoesNotContain(h.StubLines, l => l.Contains("embed: Turkey") || l.Contains("embed: Jade"));
+        Assert.DoesNotContain(h.StubLines, l => l.Contains("embed: Jade"));
         Assert.Empty(Directory.GetFiles(Path.Combine(h.Database, "Temp")));
     }
 
@@ -52,8 +58,9 @@ public class OperationsTests
     public void LogSendsACopyOfTheLogAndKeepsNone()
     {
         using var h = new Harness(Staff);
+        File.WriteAllText(Path.Combine(h.Database, "SendingLog.txt"), "left by a failed upload");
         h.Type(Staff, General, "!Log");
-        h.Expect("#general: Log " + Today);
+        h.Expect("DM staff: Log " + Today);
         h.Expect("file SendingLog.txt:");
         h.Expect("Gateway     Ready");
         h.Type(Staff, General, "!switch");

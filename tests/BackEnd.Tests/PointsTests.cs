@@ -51,6 +51,8 @@ public class PointsTests
         h.Expect("embed: You lost Amber rank / now you have Turkey rank | You lost 10 points / Now you have: 20 points");
         h.Expect("#general: alice lost 10 points");
         Assert.Equal("20", h.Read(Alice)["TotalPoints"].ToString());
+        h.Type(Staff, General, $"!reduce <@{Alice}> 30");
+        h.Expect("#general: alice lost 30 points");
     }
 
     [Fact]
@@ -61,7 +63,7 @@ public class PointsTests
         h.Record(Bob, 1);
         h.Type(Staff, General, $"!remove {Alice}");
         h.Expect($"#general: <@{Alice}> deleted");
-        h.Type(Staff, General, $"!remove <@{Bob}>");
+        h.Type(Staff, General, $"!remove <@!{Bob}>");
         h.Expect($"#general: <@{Bob}> deleted");
         Assert.Empty(Directory.GetFiles(h.Players));
     }
