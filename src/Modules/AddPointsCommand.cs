@@ -173,7 +173,6 @@ namespace QuanoVik.Modules
                                 break;
                             }
                         }
-                        string currentrank = VariableStorage.Ranks[prank];
                         string newrank = VariableStorage.Ranks[afterrank];
 
                         // SwitchRU in Settings.json, as !switch ru sets it. Messages go out only
