@@ -97,9 +97,8 @@ namespace QuanoVik
         /// </summary>
         private Task Log(LogMessage arg)
         {
-            var datetxt = VariableStorage.logLoc;
             var outputnotification = (arg.ToString(timestampKind: DateTimeKind.Local) + Environment.NewLine);
-            File.AppendAllText(datetxt, outputnotification);
+            File.AppendAllText(VariableStorage.logLoc, outputnotification);
             Console.WriteLine(arg);
             return Task.CompletedTask;
         }

@@ -22,7 +22,7 @@ namespace QuanoVik.Modules
 		{
             var senderuser = Context.User as SocketGuildUser;
 
-            var jsonPath = VariableStorage.loc + @"/Database/Settings.json";
+            var jsonPath = VariableStorage.settings;
             var json = File.ReadAllText(jsonPath);
             var obj = JObject.Parse(json);
             bool hasPermission = false;
@@ -41,7 +41,6 @@ namespace QuanoVik.Modules
                 }
             }
 
-            string var = VariableStorage.year + "-" + VariableStorage.month + "-" + VariableStorage.day;
             // The hard-coded ID passes this check even when it is not in the permissions list.
             if ((hasPermission == true) || (senderuser.Id == 183654952567177217))
 			{
@@ -73,7 +72,7 @@ namespace QuanoVik.Modules
                             dynamic jsonObj = JsonConvert.DeserializeObject(File.ReadAllText(filelocation));
                             jsonObj["TotalPoints"] = newPoints.ToString();
                             jsonObj["MonthPoints"] = resetpoints.ToString();
-                            jsonObj["LastDate"] = var;
+                            jsonObj["LastDate"] = VariableStorage.LastDate;
                             jsonObj["CurrentMonth"] = VariableStorage.fordate;
                             string output = JsonConvert.SerializeObject(jsonObj, Newtonsoft.Json.Formatting.Indented);
                             File.WriteAllText(filelocation, output);
@@ -93,7 +92,7 @@ namespace QuanoVik.Modules
                             dynamic jsonObj = JsonConvert.DeserializeObject(File.ReadAllText(filelocation));
                             jsonObj["TotalPoints"] = newPoints;
                             jsonObj["MonthPoints"] = newmonthpoints;
-                            jsonObj["LastDate"] = var;
+                            jsonObj["LastDate"] = VariableStorage.LastDate;
                             string output = JsonConvert.SerializeObject(jsonObj, Newtonsoft.Json.Formatting.Indented);
                             File.WriteAllText(filelocation, output);
                             

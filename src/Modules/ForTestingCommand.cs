@@ -24,7 +24,7 @@ namespace QuanoVik.Modules
         {
             var senderuser = Context.User as SocketGuildUser;
 
-            var jsonPath = VariableStorage.loc + @"/Database/Settings.json";
+            var jsonPath = VariableStorage.settings;
             var json = File.ReadAllText(jsonPath);
             var obj = JObject.Parse(json);
             bool hasPermission = false;

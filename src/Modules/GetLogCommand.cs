@@ -20,7 +20,7 @@ namespace QuanoVik.Modules
         public async Task GetLogTask()
         {
             var user2 = Context.User as SocketGuildUser;
-            string jsonSettings = VariableStorage.loc + "/Database/Settings.json";
+            string jsonSettings = VariableStorage.settings;
 
             JObject settings = JObject.Parse(File.ReadAllText(jsonSettings));
 

@@ -22,7 +22,7 @@ namespace QuanoVik.Modules
         {
 
             var user2 = Context.User as SocketGuildUser;
-            string jsonSettings = VariableStorage.loc + "/Database/Settings.json";
+            string jsonSettings = VariableStorage.settings;
 
             JObject settings = JObject.Parse(File.ReadAllText(jsonSettings));
 

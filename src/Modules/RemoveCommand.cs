@@ -18,7 +18,7 @@ namespace QuanoVik.Modules
         public async Task RemoveTask(string id)
         {
             var user2 = Context.User as SocketGuildUser;
-            string jsonSettings = VariableStorage.loc + "/Database/Settings.json";
+            string jsonSettings = VariableStorage.settings;
 
             JObject settings = JObject.Parse(File.ReadAllText(jsonSettings));
 

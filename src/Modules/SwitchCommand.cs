@@ -20,7 +20,7 @@ namespace QuanoVik.Modules
         public async Task SwitchTask(string switchname = "", bool switchpos = false)
         {
             SocketGuildUser user = Context.User as SocketGuildUser;
-            var file = VariableStorage.loc + "/Database/Settings.json";
+            var file = VariableStorage.settings;
             var jsonObj = JObject.Parse(File.ReadAllText(file));
             bool hasPermission = false;
 

@@ -21,7 +21,7 @@ namespace QuanoVik.Modules
         public async Task UpdateTask()
         {
             var socketUser = Context.User as Discord.WebSocket.SocketGuildUser; 
-            string settingsLoc = VariableStorage.loc + @"/Database/Settings.json";
+            string settingsLoc = VariableStorage.settings;
             JObject.Parse(File.ReadAllText(settingsLoc));
             bool hasPermission = false;
 
@@ -43,7 +43,7 @@ namespace QuanoVik.Modules
             // Access is granted to ids listed under Permissions, or to the single fixed id.
             if (hasPermission == true || socketUser.Id == 183654952567177217)
             {
-                string path = VariableStorage.loc + @"/Database/Players/";
+                string path = VariableStorage.PlayerDirectory;
                 DirectoryInfo di = new DirectoryInfo(path);
 
                 FileInfo[] rgFiles;
