@@ -66,25 +66,24 @@ namespace QuanoVik
         /// </summary>
         private async Task Messagereceived(SocketMessage arg)
         {
-            var message = arg as IMessage;
             Emoji emojinormal = new Emoji("🤔");
             Emoji emojiswear = new Emoji("👿");
 
             string inputlogger = "Received message from" + arg.Author + " It says: " + arg.Content + Environment.NewLine;
             // A DM channel's name is the other user with a leading '@', so this matches direct
             // messages from anyone but the excluded id.
-            if (arg.Channel.Name.ToString().Trim('@') == arg.Author.ToString() && arg.Author.Id != 183654952567177217)
+            if (arg.Channel.Name.Trim('@') == arg.Author.ToString() && arg.Author.Id != 183654952567177217)
             {
                 Console.WriteLine("Received message from " + arg.Author + " It says: " + arg.Content);
                 File.AppendAllText(VariableStorage.logLoc, inputlogger);
 
-                if (arg.Content.ToString().ToLower().Contains("fuck"))
+                if (arg.Content.ToLower().Contains("fuck"))
                 {
-                    await message.AddReactionAsync(emojiswear);
+                    await arg.AddReactionAsync(emojiswear);
                 }
                 else
                 {
-                    await message.AddReactionAsync(emojinormal);
+                    await arg.AddReactionAsync(emojinormal);
                 }
             }
 

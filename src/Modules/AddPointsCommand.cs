@@ -59,7 +59,7 @@ namespace QuanoVik.Modules
                         // accepts both, so records written by either branch below can be read
                         // back.
                         int oldPoints = Convert.ToInt32(new JProperty(o2.Property("TotalPoints")).Value);
-                        int newPoints = (int)(oldPoints + points);
+                        int newPoints = oldPoints + points;
 
                         // A stored month that differs from VariableStorage.fordate starts a new
                         // month: MonthPoints becomes just this award. For example, 40 points added
@@ -86,7 +86,7 @@ namespace QuanoVik.Modules
                             // existing monthly figure. Here the values are written as numbers
                             // rather than strings.
                             int oldmonthpoints = Convert.ToInt32(new JProperty(o2.Property("MonthPoints")).Value);
-                            int newmonthpoints = (int)(oldmonthpoints + points);
+                            int newmonthpoints = oldmonthpoints + points;
 
                             file.Close();
                             dynamic jsonObj = JsonConvert.DeserializeObject(File.ReadAllText(filelocation));
@@ -104,37 +104,37 @@ namespace QuanoVik.Modules
                         // example, 30 points in Amber shows 50 - 30 = 20 points to Jade.
                         var rankup = new EmbedBuilder()
                         .WithTitle("Congratulations you reached " + "Amber" + " rank!")
-                        .WithDescription("Now you have: " + newPoints + " points\n" + "You need " + (50 - (Convert.ToInt32(newPoints))) + " points to reach " + "Jade rank")
+                        .WithDescription("Now you have: " + newPoints + " points\n" + "You need " + (50 - newPoints) + " points to reach " + "Jade rank")
                         .WithColor(Color.LightOrange)
                         .WithImageUrl("https://media.giphy.com/media/ehhuGD0nByYxO/giphy.gif");
 
                         var rankupjade = new EmbedBuilder()
                         .WithTitle("Congratulations you reached " + "Jade" + " rank!")
-                        .WithDescription("Now you have: " + newPoints + " points\n" + "You need " + (100 - (Convert.ToInt32(newPoints))) + " points to reach " + "Amethyst rank")
+                        .WithDescription("Now you have: " + newPoints + " points\n" + "You need " + (100 - newPoints) + " points to reach " + "Amethyst rank")
                         .WithColor(Color.Green)
                         .WithImageUrl("https://media.giphy.com/media/ehhuGD0nByYxO/giphy.gif");
 
                         var rankupamethyst = new EmbedBuilder()
                         .WithTitle("Congratulations you reached " + "Amethyst" + " rank!")
-                        .WithDescription("Now you have: " + newPoints + " points\n" + "You need " + (250 - (Convert.ToInt32(newPoints))) + " points to reach " + "Topaz rank")
+                        .WithDescription("Now you have: " + newPoints + " points\n" + "You need " + (250 - newPoints) + " points to reach " + "Topaz rank")
                         .WithColor(Color.DarkPurple)
                         .WithImageUrl("https://media.giphy.com/media/ehhuGD0nByYxO/giphy.gif");
 
                         var rankuptopaz = new EmbedBuilder()
                         .WithTitle("Congratulations you reached " + "Topaz" + " rank!")
-                        .WithDescription("Now you have: " + newPoints + " points\n" + "You need " + (500 - (Convert.ToInt32(newPoints))) + " points to reach " + "Sapphire rank")
+                        .WithDescription("Now you have: " + newPoints + " points\n" + "You need " + (500 - newPoints) + " points to reach " + "Sapphire rank")
                         .WithColor(Color.Orange)
                         .WithImageUrl("https://media.giphy.com/media/ehhuGD0nByYxO/giphy.gif");
 
                         var rankupsapphire = new EmbedBuilder()
                         .WithTitle("Congratulations you reached " + "Sapphire" + " rank!")
-                        .WithDescription("Now you have: " + newPoints + " points\n" + "You need " + (750 - (Convert.ToInt32(newPoints))) + " points to reach " + "Ruby rank")
+                        .WithDescription("Now you have: " + newPoints + " points\n" + "You need " + (750 - newPoints) + " points to reach " + "Ruby rank")
                         .WithColor(Color.DarkBlue)
                         .WithImageUrl("https://media.giphy.com/media/ehhuGD0nByYxO/giphy.gif");
 
                         var rankupruby = new EmbedBuilder()
                         .WithTitle("Congratulations you reached " + "Ruby" + " rank!")
-                        .WithDescription("Now you have: " + newPoints + " points\n" + "You need " + (1000 - (Convert.ToInt32(newPoints))) + " points to reach " + "Onyx rank")
+                        .WithDescription("Now you have: " + newPoints + " points\n" + "You need " + (1000 - newPoints) + " points to reach " + "Onyx rank")
                         .WithColor(Color.Red)
                         .WithImageUrl("https://media.giphy.com/media/ehhuGD0nByYxO/giphy.gif");
 

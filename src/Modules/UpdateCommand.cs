@@ -33,7 +33,7 @@ namespace QuanoVik.Modules
                     // strings. The caller's id is compared in string form.
                     var jObjectSettings = new JProperty(((JObject)JToken.ReadFrom(reader)).Property("Permissions"));
                     var arraySettings = jObjectSettings.Values().ToArray();
-                    if (arraySettings.Contains((JToken)socketUser.Id.ToString()))
+                    if (arraySettings.Contains(socketUser.Id.ToString()))
                     {
                         hasPermission = true;
                     }
@@ -140,7 +140,7 @@ namespace QuanoVik.Modules
                 {
                     // The file content is the player id, which names both the player's JSON file
                     // and the guild member.
-                    var rankfile = File.ReadAllText(VariableStorage.temporaryloc + file.Name).ToString();
+                    var rankfile = File.ReadAllText(VariableStorage.temporaryloc + file.Name);
                     string playerdestination = VariableStorage.PlayerDirectory + rankfile + ".json";
                     int TotalPoints = 0;
                     int MonthPoints = 0;
@@ -245,7 +245,7 @@ namespace QuanoVik.Modules
                     // (Ruby). After the removal the lists have three entries and the next true is
                     // at index 2 (Topaz).
                     var ranklistindex = ranklist.IndexOf(line);
-                    await (Context.Client.GetChannel(345368216513806341) as ISocketMessageChannel).SendMessageAsync("", false, embedlist[ranklistindex] as Embed);
+                    await (Context.Client.GetChannel(345368216513806341) as ISocketMessageChannel).SendMessageAsync("", false, embedlist[ranklistindex]);
 
                     ranklist.RemoveAt(ranklistindex);
                     embedlist.RemoveAt(ranklistindex);
