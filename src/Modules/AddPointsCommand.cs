@@ -50,7 +50,6 @@ namespace QuanoVik.Modules
                 // further down.
                 if (File.Exists(filelocation))
                 {
-                    JObject o1 = JObject.Parse(File.ReadAllText(filelocation));
                     using (StreamReader file = File.OpenText(filelocation))
                     using (JsonTextReader reader = new JsonTextReader(file))
                     {
@@ -67,11 +66,10 @@ namespace QuanoVik.Modules
                         // values are written back as strings in this branch.
                         if (o2.Property("CurrentMonth").Value.ToString() != VariableStorage.fordate)
                         {
-                            int resetpoints = points;
                             reader.Close();
                             dynamic jsonObj = JsonConvert.DeserializeObject(File.ReadAllText(filelocation));
                             jsonObj["TotalPoints"] = newPoints.ToString();
-                            jsonObj["MonthPoints"] = resetpoints.ToString();
+                            jsonObj["MonthPoints"] = points.ToString();
                             jsonObj["LastDate"] = VariableStorage.LastDate;
                             jsonObj["CurrentMonth"] = VariableStorage.fordate;
                             string output = JsonConvert.SerializeObject(jsonObj, Newtonsoft.Json.Formatting.Indented);

@@ -23,8 +23,6 @@ namespace QuanoVik.Modules
             var senderuser = Context.User as SocketGuildUser;
 
             var jsonPath = VariableStorage.settings;
-            var json = File.ReadAllText(jsonPath);
-            var obj = JObject.Parse(json);
             bool hasPermission = false;
 
             using (StreamReader file = File.OpenText(jsonPath))

@@ -45,9 +45,6 @@ namespace QuanoVik.Modules
                 string name = user.Id.ToString();
                 // Reading the file throws if the member has no stored record, so the command fails
                 // before any points change.
-                string curusernotpoints = File.ReadAllText(VariableStorage.PlayerDirectory + name + ".json");
-                JObject settings2 = JObject.Parse(curusernotpoints);
-
                 string filePath = VariableStorage.PlayerDirectory + user.Id + ".json";
 
                 using (StreamReader StreamFile = File.OpenText(VariableStorage.PlayerDirectory + name + ".json"))
@@ -74,7 +71,6 @@ namespace QuanoVik.Modules
                     // VariableStorage.Ranks, since the found index is used to look up the name
                     // there.
                     int[][] rank = new int[8][];
-                    List<List<int>> roles = new List<List<int>>();
 
                     rank[0] = VariableStorage.TurkeyReq;
                     rank[1] = VariableStorage.AmberReq;

@@ -20,7 +20,6 @@ namespace QuanoVik.Modules
             var user2 = Context.User as SocketGuildUser;
             string jsonSettings = VariableStorage.settings;
 
-            JObject settings = JObject.Parse(File.ReadAllText(jsonSettings));
 
             bool hasPermission = false;
 

@@ -50,11 +50,9 @@ namespace QuanoVik.Modules
                         await ReplyAsync("Get total points - Works :o:");
                         try
                         {
-                            int addtotalpointsint = totalpointsint;
-
                             // The value read is written back unchanged, so this tests writing
                             // without altering any points.
-                            File.WriteAllText(tfile, addtotalpointsint.ToString());
+                            File.WriteAllText(tfile, totalpointsint.ToString());
                             await ReplyAsync("Write total points - Works :o:");
                         }
                         catch
@@ -72,8 +70,7 @@ namespace QuanoVik.Modules
                             await ReplyAsync("Get month points - Works :o:");
                             try
                             {
-                                int addmonthpointsint = monthpointsint;
-                                File.WriteAllText(mfile, addmonthpointsint.ToString());
+                                File.WriteAllText(mfile, monthpointsint.ToString());
                                 await ReplyAsync("Write month points - Works :o:");
                             }
                             catch
@@ -101,8 +98,7 @@ namespace QuanoVik.Modules
                             await ReplyAsync("Get month points - Works :o:");
                             try
                             {
-                                int addmonthpointsint = monthpointsint;
-                                File.WriteAllText(mfile, addmonthpointsint.ToString());
+                                File.WriteAllText(mfile, monthpointsint.ToString());
                                 await ReplyAsync("Write month points - Works :o:");
                             }
                             catch

@@ -21,7 +21,6 @@ namespace QuanoVik.Modules
         {
             SocketGuildUser user = Context.User as SocketGuildUser;
             var file = VariableStorage.settings;
-            var jsonObj = JObject.Parse(File.ReadAllText(file));
             bool hasPermission = false;
 
             using (StreamReader r = File.OpenText(file))

@@ -22,7 +22,6 @@ namespace QuanoVik.Modules
         {
             var socketUser = Context.User as Discord.WebSocket.SocketGuildUser; 
             string settingsLoc = VariableStorage.settings;
-            JObject.Parse(File.ReadAllText(settingsLoc));
             bool hasPermission = false;
 
             using (StreamReader sr = File.OpenText(settingsLoc))
@@ -62,8 +61,6 @@ namespace QuanoVik.Modules
                     // Every file in the Players folder is treated as a player JSON with a
                     // TotalPoints property. Its name, minus the extension, is used as the player
                     // id.
-                    string jsonString = File.ReadAllText(path + file.Name);
-                    JObject logFileObject = JObject.Parse(jsonString);
                     using (StreamReader sr = File.OpenText(path + file.Name))
                     {
                         using (JsonTextReader reader = new JsonTextReader(sr))
@@ -146,8 +143,6 @@ namespace QuanoVik.Modules
                     int MonthPoints = 0;
                     string LastDate;
 
-                    string jsonString3 = File.ReadAllText(playerdestination);
-                    JObject playerjson = JObject.Parse(jsonString3);
                     using (StreamReader sr = File.OpenText(playerdestination))
                     {
                         using (JsonTextReader reader = new JsonTextReader(sr))
