@@ -51,7 +51,7 @@ namespace QuanoVik.Modules
                     Console.WriteLine(user);
                     
                     // UserData must have a UserId that matches each entry's key in
-                    // PlayerData.json. Otherwise line 346 adds a new key instead of replacing the
+                    // PlayerData.json. Otherwise o1[key] adds a new key instead of replacing the
                     // entry.
                     var instance = user.ToObject<UserData>();
                     instance.TotalPoints = instance.TotalPoints + 25;
