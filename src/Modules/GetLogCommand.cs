@@ -27,8 +27,8 @@ namespace QuanoVik.Modules
             using (StreamReader file = File.OpenText(jsonSettings))
             using (JsonTextReader reader = new JsonTextReader(file))
             {
-                JObject permissions = (JObject)JToken.ReadFrom(reader);
-                JProperty permProp = new JProperty(permissions.Property("Permissions"));
+                JObject settingsJson = (JObject)JToken.ReadFrom(reader);
+                JProperty permProp = new JProperty(settingsJson.Property("Permissions"));
                 var SettPerm = permProp.Values();
                 // Ids are compared as strings, so the settings file must store each permitted id
                 // as text exactly as Id.ToString() prints it.

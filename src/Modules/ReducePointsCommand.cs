@@ -31,8 +31,8 @@ namespace QuanoVik.Modules
             using (StreamReader file = File.OpenText(jsonSettings))
             using (JsonTextReader reader = new JsonTextReader(file))
             {
-                JObject permissions = (JObject)JToken.ReadFrom(reader);
-                JProperty permProp = new JProperty(permissions.Property("Permissions"));
+                JObject settingsJson = (JObject)JToken.ReadFrom(reader);
+                JProperty permProp = new JProperty(settingsJson.Property("Permissions"));
                 var SettPerm = permProp.Values();
                 if (SettPerm.ToArray().Contains(user2.Id.ToString()))
                 {
@@ -111,7 +111,7 @@ namespace QuanoVik.Modules
                     String newrank = VariableStorage.Ranks[newi];
 
 
-                    var eUS = new EmbedBuilder()
+                    var rankdown = new EmbedBuilder()
                     .WithColor(Color.DarkMagenta)
                         .WithTitle("You lost " + oldrank + " rank" + "\nnow you have " + newrank + " rank")
                         .WithDescription("You lost " + points + " points" + "\nNow you have: " + newp + " points")
@@ -123,7 +123,7 @@ namespace QuanoVik.Modules
                     // when the rank name actually changes.
                     if ((bool)settings["SwitchRD"] && oldrank != newrank)
                     {
-                        await user.SendMessageAsync("", false, eUS.Build());
+                        await user.SendMessageAsync("", false, rankdown.Build());
                         Console.WriteLine(user + " lost " + oldrank + " rank " +"\ncurrent rank: " + newrank );
                     }
 

@@ -26,8 +26,8 @@ namespace QuanoVik.Modules
             using (StreamReader file = File.OpenText(jsonSettings))
             using (JsonTextReader reader = new JsonTextReader(file))
             {
-                JObject permissions = (JObject)JToken.ReadFrom(reader);
-                JProperty permProp = new JProperty(permissions.Property("Permissions"));
+                JObject settingsJson = (JObject)JToken.ReadFrom(reader);
+                JProperty permProp = new JProperty(settingsJson.Property("Permissions"));
                 var SettPerm = permProp.Values();
                 if (SettPerm.ToArray().Contains(user2.Id.ToString()))
                 {

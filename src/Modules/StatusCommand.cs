@@ -19,13 +19,13 @@ namespace QuanoVik.Modules
         [Command("status")]
         public async Task StatusTask()
         {
-            var guild = Context.User as SocketGuildUser;
+            var senderuser = Context.User as SocketGuildUser;
             // If no role named "Tester" exists, roleitem is null and only the fixed id gets
             // through.
-            var roleitem = guild.Guild.Roles.FirstOrDefault(x => x.Name == "Tester");
+            var roleitem = senderuser.Guild.Roles.FirstOrDefault(x => x.Name == "Tester");
 
 
-            if (guild.Roles.Contains(roleitem) || guild.Id == 183654952567177217)
+            if (senderuser.Roles.Contains(roleitem) || senderuser.Id == 183654952567177217)
             {
 
               
