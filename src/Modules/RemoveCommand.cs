@@ -20,7 +20,6 @@ namespace QuanoVik.Modules
             var user2 = Context.User as SocketGuildUser;
             string jsonSettings = VariableStorage.settings;
 
-
             bool hasPermission = false;
 
             using (StreamReader file = File.OpenText(jsonSettings))
